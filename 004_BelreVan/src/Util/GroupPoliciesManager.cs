@@ -1,0 +1,23 @@
+namespace BelreVan.Util
+{
+    public class GroupPoliciesManager
+    {
+        /// <summary>
+        /// Sets the group policy value and returns the operation result.
+        /// </summary>
+        public static GpOperationResultCode SetGroupPolicy(GroupPolicyType gpType, string configFullPath, string configKey, object value)
+        {
+            var gpOHandler = new GroupPolicyObjectHandler(null);
+            return gpOHandler.SetGroupPolicy(gpType, configFullPath, configKey, value);
+        }
+
+        /// <summary>
+        /// Returns the group policy value, if exists.
+        /// </summary>
+        public static object GetGroupPolicy(GroupPolicyType gpType, string configFullPath, string configKey)
+        {
+            var gpOHandler = new GroupPolicyObjectHandler(null);
+            return gpOHandler.GetGroupPolicy(gpType, configFullPath, configKey);
+        }
+    }
+}
