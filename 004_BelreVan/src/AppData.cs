@@ -103,7 +103,7 @@ namespace BelreVan
         {
             // Stored encrypted through Security; the plain text exists only in the returned
             // string.
-            get => Security.ToInsecureString(Security.DecryptString(Settings.Default.password));
+            get => Security.DecryptString(Settings.Default.password);
             set
             {
                 Settings.Default.password = Security.EncryptString(Security.ToSecureString(value));
