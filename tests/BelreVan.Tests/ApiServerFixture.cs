@@ -15,7 +15,7 @@ namespace BelreVan.Tests
     /// </summary>
     public sealed class ApiServerFixture : IDisposable
     {
-        static readonly string CertificateFolder = Path.Combine(Path.GetTempPath(), "belrevan-api-certificate");
+        static readonly string CertificateFolder = Path.Combine(Path.GetTempPath(), "belrevan-api-test-certificate");
         readonly Process _server;
 
         public ApiServerFixture()
@@ -25,7 +25,7 @@ namespace BelreVan.Tests
             if (!File.Exists(cert))
             {
                 Directory.CreateDirectory(CertificateFolder);
-                Exec("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout \"{key}\" -out \"{cert}\" -days 365 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
+                Exec("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout \"{key}\" -out \"{cert}\" -days 365 -subj \"/O=BelreVan API test/CN=127.0.0.1\" -addext subjectAltName=IP:127.0.0.1");
             }
             Exec("cert-sync", $"--user \"{cert}\"");
 
