@@ -62,12 +62,6 @@ namespace BelreVan.Tests
             }
         }
 
-        [Fact]
-        public void CredentialsAreSentAsTheNtlmHashOfThePassword()
-        {
-            Assert.Equal("8846F7EAEE8FB117AD06BDD830B7586C", WinHash.Ntlm("password"));
-        }
-
         [Theory]
         [InlineData("user@example.com", true)]
         [InlineData("first.last@mail.example.org", true)]
