@@ -38,13 +38,13 @@ namespace BelreVan.Tests
         /// <summary>The lines a program logged this month under the given prefix, such as "wg_log".</summary>
         public static string MonthLog(string folder, string prefix)
         {
-            var path = Path.Combine(folder, $"{prefix}.{DateTime.Now.Year}-{DateTime.Now.Month:D2}.txt");
+            var path = MonthLogPath(folder, prefix);
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
-        public static void DeleteMonthLog(string folder, string prefix)
-        {
-            File.Delete(Path.Combine(folder, $"{prefix}.{DateTime.Now.Year}-{DateTime.Now.Month:D2}.txt"));
-        }
+        public static void DeleteMonthLog(string folder, string prefix) => File.Delete(MonthLogPath(folder, prefix));
+
+        static string MonthLogPath(string folder, string prefix) =>
+            Path.Combine(folder, $"{prefix}.{DateTime.Now.Year}-{DateTime.Now.Month:D2}.txt");
     }
 }
