@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
+using System.Threading;
 using System.Threading.Tasks;
 using NLog;
 using BelreVan.Util;
@@ -19,9 +20,15 @@ namespace BelreVan.Service
         private StreamWriter _writer;
 
 
+        // openvpn opens its management port a moment after it starts, so a refused connection is
+        // tried again, every half second for ten seconds.
+        private const int ManagementConnectAttempts = 20;
+        private const int ManagementConnectRetryMilliseconds = 500;
+
         /// <summary>
         /// The socket read loop runs on a worker task until the management stream closes.
-        /// Exceptions are caught and logged inside, so the returned task does not fault from them.
+        /// Exceptions are caught and logged inside, so the returned task does not fault from them;
+        /// a management port that still refuses after the retries ends in the ERROR state.
         /// </summary>
         public Task Connect(string username, string password)
         {
@@ -29,7 +36,18 @@ namespace BelreVan.Service
             {
                 try
                 {
-                    _tcpClient = new TcpClient("127.0.0.1", 1337);
+                    for (var attempt = 1; ; attempt++)
+                    {
+                        try
+                        {
+                            _tcpClient = new TcpClient("127.0.0.1", 1337);
+                            break;
+                        }
+                        catch (SocketException) when (attempt < ManagementConnectAttempts)
+                        {
+                            Thread.Sleep(ManagementConnectRetryMilliseconds);
+                        }
+                    }
                     _reader = new StreamReader(_tcpClient.GetStream());
                     _writer = new StreamWriter(_tcpClient.GetStream());
                     // These three lines are not flushed here. They go out with the first Flush
@@ -63,13 +81,19 @@ namespace BelreVan.Service
 
                         ProcessCommand(command);
                     }
-
-                    _tcpClient.GetStream().Close();
-                    _tcpClient.Close();
+                }
+                catch (SocketException e)
+                {
+                    Logger.Error(e);
+                    OpenVpnState.UpdateState("ERROR", e.Message);
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e);
+                }
+                finally
+                {
+                    _tcpClient?.Close();
                 }
             });
         }
