@@ -78,8 +78,15 @@ namespace BelreVan.Service
 
         public void Dispose()
         {
-            // Kill throws if the process was never started or has already exited.
-            _process.Kill();
+            // Kill throws if the process was never started or has already exited: then there is
+            // nothing to kill, and the rest is still released.
+            try
+            {
+                _process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
             _management.Dispose();
             OpenVpnState.RemoveStateListener(this);
         }
