@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using BelreVan.Service;
 using Xunit;
 
@@ -44,6 +45,56 @@ namespace BelreVan.Tests
                 OpenVpnState.RemoveStateListener(this);
                 peer.Stop();
             }
+        }
+
+        [Fact]
+        public void WaitsForTheManagementPortThatOpenVpnOpensAMomentAfterItStarts()
+        {
+            var session = new OpenVpnManagement().Connect("user", "pw");
+            Thread.Sleep(1200);
+            var peer = new TcpListener(IPAddress.Loopback, 1337);
+            peer.Start();
+            try
+            {
+                var accept = peer.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(5000));
+                accept.Result.Close();
+                Assert.True(session.Wait(5000));
+            }
+            finally
+            {
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void AManagementPortThatNeverOpensEndsInTheErrorState()
+        {
+            OpenVpnState.AddStateListener(this);
+            try
+            {
+                Assert.True(new OpenVpnManagement().Connect("user", "pw").Wait(20000));
+                Assert.StartsWith("ERROR:", _states[_states.Count - 1]);
+                Assert.False(OpenVpnState.IsVPNActive());
+            }
+            finally
+            {
+                OpenVpnState.RemoveStateListener(this);
+                OpenVpnState.UpdateState("NOPROCESS", "");
+            }
+        }
+
+        [Fact]
+        public void DisposingTheServiceBeforeOpenVpnEverStartedStillReleasesIt()
+        {
+            var service = OpenVpnService.Instance;
+            var connectedTime = service.ConnectedTime;
+
+            service.Dispose();
+            OpenVpnState.UpdateState("CONNECTED", "");
+            OpenVpnState.UpdateState("NOPROCESS", "");
+
+            Assert.Equal(connectedTime, service.ConnectedTime);
         }
     }
 }
