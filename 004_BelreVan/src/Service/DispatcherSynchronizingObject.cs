@@ -25,7 +25,8 @@ namespace BelreVan.Service
             // A result that did not come from BeginInvoke here makes this return null rather than
             // throw.
             var operation = (result as DispatcherAsyncResult)?.AsyncState as DispatcherOperation;
-            return operation?.Wait();
+            operation?.Wait();
+            return operation?.Result;
         }
 
         public object Invoke(Delegate method, object[] args) => _dispatcher.Invoke(method, args);
