@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Navigation;
 using BelreVan.Model;
 
 namespace BelreVan.View
@@ -141,9 +142,16 @@ namespace BelreVan.View
 
             if (s.isEnabled == true)
             {
-                NavigationService.Navigate(new Home());
-                // Removes the Servers page from history so Back from Home skips it.
-                NavigationService.RemoveBackEntry();
+                // Navigation finishes later, so the Servers page is removed from history once Home
+                // has loaded; then Back from Home skips it.
+                var navigationService = NavigationService;
+                void RemoveServersEntry(object o, NavigationEventArgs args)
+                {
+                    navigationService.LoadCompleted -= RemoveServersEntry;
+                    navigationService.RemoveBackEntry();
+                }
+                navigationService.LoadCompleted += RemoveServersEntry;
+                navigationService.Navigate(new Home());
             }
             else
             {
