@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security;
 using System.Text;
 using System.Windows;
@@ -143,9 +144,8 @@ namespace BelreVan.View
                         AppData.Servers = servers;
                         List<ShadowServer> shadowServers = await DravirioAPI.GetShadowServerList(AppData.CurrentSession.Email, AppData.CurrentSession.Password);
                         if (shadowServers != null) {
-                            // Only the first shadow server is kept, and an empty list is not
-                            // guarded here, so it would throw and be logged by the caller.
-                            AppData.ShadowServer = shadowServers[0];
+                            // Only the first shadow server is kept; an empty list leaves none.
+                            AppData.ShadowServer = shadowServers.FirstOrDefault();
                             NavigationService.Navigate(new Dashboard());
                         }
                         else

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -91,8 +92,8 @@ namespace BelreVan.View
 
             if (shadowServerList != null)
             {
-                // Only the first entry is kept.
-                AppData.ShadowServer = shadowServerList[0];
+                // Only the first entry is kept; an empty list leaves no shadow server.
+                AppData.ShadowServer = shadowServerList.FirstOrDefault();
             }
             else
             {
