@@ -56,8 +56,13 @@ namespace BelreVan.View
             NavigationService.Navigate(new Preference());
         }
 
+        // Set while a sign-in runs, so a click or Enter meanwhile starts no second one.
+        private bool _loginInProgress;
+
         private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
+            if (_loginInProgress) return;
+            _loginInProgress = true;
             // The finally block always resets the cursor, so the early resets inside AttemptLogin
             // only matter while a dialog is showing.
             Mouse.OverrideCursor = Cursors.Wait;
@@ -72,6 +77,7 @@ namespace BelreVan.View
             finally
             {
                 Mouse.OverrideCursor = null;
+                _loginInProgress = false;
             }
         }
 
@@ -209,9 +215,11 @@ namespace BelreVan.View
 
         private async void Grid_KeyUpAsync(object sender, KeyEventArgs e)
         {
-            // Enter anywhere in the grid triggers login, even while the button is disabled.
-            if (e.Key == Key.Return)
+            // Enter anywhere in the grid triggers login, even while the button is disabled, unless
+            // a sign-in already runs.
+            if (e.Key == Key.Return && !_loginInProgress)
             {
+                _loginInProgress = true;
                 Mouse.OverrideCursor = Cursors.Wait;
                 try
                 {
@@ -224,6 +232,7 @@ namespace BelreVan.View
                 finally
                 {
                     Mouse.OverrideCursor = null;
+                    _loginInProgress = false;
                 }
             }
         }
