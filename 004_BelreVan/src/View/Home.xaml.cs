@@ -66,6 +66,16 @@ namespace BelreVan.View
         {
             IkeVpnState.RemoveStateListener(this);
             OpenVpnState.RemoveStateListener(this);
+
+            // The timers stop with the listeners; the state that re-adding them on Loaded brings
+            // starts them again.
+            StopDurationTimer();
+            if (_connectingTimer is not null)
+            {
+                _connectingTimer.Elapsed -= ConnectingTimerEvent;
+                _connectingTimer.Enabled = false;
+                _connectingTimer = null;
+            }
         }
 
         private void ArrowButton_Clicked(object sender, RoutedEventArgs e)
@@ -91,19 +101,25 @@ namespace BelreVan.View
 
         public async void ConnectButton_Click(object sender, RoutedEventArgs e)
         {
-            // While the subscription is expired, clicking connect does nothing.
-            if (AppData.SubscriptionExpired) return;
+            // While the subscription is expired, clicking connect does nothing, and so does a
+            // second click (the tray's Connect too) while the page is already connecting.
+            if (AppData.SubscriptionExpired || ConnectingButton.Visibility == Visibility.Visible) return;
 
             var selectedServer = AppData.SelectedServer;
 
             if (selectedServer is null) 
             {
-                ConnectionStatusText.Text = "Selecting best server...";
+                StateConnecting("Selecting best server...");
                 ConnectingImage.ImageSource = new BitmapImage(new Uri(Images.GetImageUri("btn_connect_green"), UriKind.RelativeOrAbsolute));
 
                 // The fastest server is stored as the selection, so later connects skip the ping
                 // race.
                 selectedServer = await GetFastestServerV2();
+                if (selectedServer is null)
+                {
+                    StateError();
+                    return;
+                }
 
                 AppData.SelectedServerId = selectedServer.id;
 
@@ -284,6 +300,7 @@ namespace BelreVan.View
                 ConnectionStatusDescText.Margin = new Thickness(0, 20, 0, 0);
                 ConnectionStatusText.Text = "Disconnected";
                 ConnectionStatusText.Foreground = new SolidColorBrush(Colors.White);
+                StopDurationTimer();
 
                 if (AppData.CurrentSession is null) return;
 
@@ -334,8 +351,6 @@ namespace BelreVan.View
                 {
                     ConnectionStatusDescText.Text = "";
                 }
-
-                StopDurationTimer();
             });
         }
 
@@ -661,7 +676,8 @@ namespace BelreVan.View
 
             // Disabled servers and the "auto" entry are left out of the race. ToList takes a
             // snapshot of the list before the tasks start.
-            var tasks = (from server in AppData.Servers.Where(s => s.enabled && !s.name.Equals("auto", StringComparison.InvariantCultureIgnoreCase)).ToList()
+            var candidates = AppData.Servers.Where(s => s.enabled && !s.name.Equals("auto", StringComparison.InvariantCultureIgnoreCase)).ToList();
+            var tasks = (from server in candidates
                          let server1 = server
                          select Task.Factory.StartNew(delegate
                          {
@@ -698,9 +714,9 @@ namespace BelreVan.View
 
             if (string.IsNullOrEmpty(fastestServer))
             {
-                // When no server could be measured, this falls back to the first server in the
-                // list.
-                return AppData.Servers[0];
+                // When no server could be measured, this falls back to the first server of the
+                // race, or null when there was none.
+                return candidates.FirstOrDefault();
             }
 
             // The IP is matched without regard to case, and the first server with that IP wins.
