@@ -151,6 +151,7 @@ namespace BelreVan.Service
             // The timer is armed even if DialAsync threw, so a failed start still ends in
             // Disconnect after 20 s and counts against ReconnectCount.
             _timeoutTimer = new Timer(TIMEOUT_INTERVAL_MILLS);
+            _timeoutTimer.SynchronizingObject = _dialer.SynchronizingObject;
             _timeoutTimer.Elapsed += TimeoutTimerEvent;
             _timeoutTimer.Enabled = true;
         }
@@ -264,8 +265,8 @@ namespace BelreVan.Service
         }
 
         /// <summary>
-        /// System.Timers.Timer raises Elapsed on a thread-pool thread, not on the dispatcher, so
-        /// Disconnect and a possible redial run from that thread.
+        /// The timer raises Elapsed on the dispatcher, like the dialer's events, so Disconnect and
+        /// a possible redial never run beside them.
         /// </summary>
         private void TimeoutTimerEvent(object source, ElapsedEventArgs e)
         {
@@ -285,12 +286,12 @@ namespace BelreVan.Service
         }
 
         /// <summary>
-        /// Disconnect runs before the handlers are removed, so its state change still reaches the
-        /// listeners.
+        /// Stop runs before the handlers are removed, so its state change still reaches the
+        /// listeners, and no redial starts on a dialer that is about to be disposed.
         /// </summary>
         public void Dispose()
         {
-            Disconnect();
+            Stop();
 
             _watcher.Connected -= OnConnected;
             _watcher.Disconnected -= OnDisconnected;
