@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using DotRas;
 using BelreVan.Model;
 using BelreVan.Service;
@@ -111,11 +112,19 @@ namespace BelreVan.ViewModel
             }
         }
 
+        // Counts the lookups, so that only the latest one sets the address.
+        private int _externalIpLookups;
+
         private async void UpdateExternalIp()
         {
             // Shown while the lookup runs so the previous address is not taken as current.
             ExternalIp = "Loading...";
+            var lookup = Interlocked.Increment(ref _externalIpLookups);
             RemoteAddress remoteAddress = await DravirioAPI.GetRemoteAddress(AppData.CurrentSession.Email, AppData.CurrentSession.Password);
+            if (lookup != _externalIpLookups)
+            {
+                return;
+            }
             if (remoteAddress != null)
             {
                 ExternalIp = remoteAddress.remote_address;
