@@ -166,7 +166,7 @@ namespace BelreVan
         {
             // Both listeners are always registered, so only events from the protocol currently
             // selected may drive the tray.
-            if (AppData.Protocol != "IKEv2")
+            if (AppData.Protocol != Protocols.IkeV2)
                 return;
 
             // States not listed leave the tray unchanged.
@@ -221,7 +221,7 @@ namespace BelreVan
         void OpenVpnState.IStateListener.UpdateState(String state, String logMessage)
         {
             // OpenVPN has two protocol values, UDP and TCP, and both share this listener.
-            if (AppData.Protocol != "OpenVPN UDP" && AppData.Protocol != "OpenVPN TCP")
+            if (AppData.Protocol != Protocols.OpenVpnUdp && AppData.Protocol != Protocols.OpenVpnTcp)
                 return;
 
             // State names are matched exactly and are case-sensitive. Unknown states are ignored.

@@ -81,13 +81,13 @@ namespace BelreVan.View
         private void ArrowButton_Clicked(object sender, RoutedEventArgs e)
         {
             // Server settings can only be changed while the current protocol's tunnel is down.
-            if (AppData.Protocol == @"IKEv2" && IkeVpnState.IsVPNActive())
+            if (AppData.Protocol == Protocols.IkeV2 && IkeVpnState.IsVPNActive())
             {
                 DialogManager.ShowDisconnectDialog("VPN Connection Setting Change", "Please disconnect the VPN connection first before making changes to the VPN connection setting.");
                 return;
             }
 
-            if (AppData.Protocol == @"OpenVPN UDP" || AppData.Protocol == @"OpenVPN TCP")
+            if (AppData.Protocol == Protocols.OpenVpnUdp || AppData.Protocol == Protocols.OpenVpnTcp)
             {
                 if (OpenVpnState.IsVPNActive())
                 {
@@ -163,17 +163,17 @@ namespace BelreVan.View
 
             // Auto is resolved once and written back to AppData.Protocol. After that, StopVPN, the
             // listeners and the duration timer all compare against the concrete protocol name.
-            if (protocol.Equals("Auto", StringComparison.InvariantCultureIgnoreCase)) 
+            if (protocol.Equals(Protocols.Auto, StringComparison.InvariantCultureIgnoreCase)) 
             {
                 protocol = await ChooseProtocolForAuto(server);
                 AppData.Protocol = protocol;
             }
 
-            if (protocol == "IKEv2")
+            if (protocol == Protocols.IkeV2)
             {
                 StartIkeV2Connection(server);
             }
-            else if (protocol is "OpenVPN TCP" or "OpenVPN UDP")
+            else if (protocol is Protocols.OpenVpnTcp or Protocols.OpenVpnUdp)
             {
                 await StartOpenVpnConnection(server);
             }
@@ -184,17 +184,17 @@ namespace BelreVan.View
             // With shadowing on, no port is probed and OpenVPN UDP is always chosen.
             if (AppData.ShadowingEnabled) 
             {
-                return "OpenVPN UDP";
+                return Protocols.OpenVpnUdp;
             }
 
             if (await NetworkManager.CheckIkev2Port(server.ip)) 
             {
-                return "IKEv2";
+                return Protocols.IkeV2;
             }
 
             // IKEv2 is preferred when its port answers, then OpenVPN UDP. TCP is the fallback and
             // is not probed.
-            return await NetworkManager.CheckOpenVpnUdpPort(server.ip) ? "OpenVPN UDP" : "OpenVPN TCP";
+            return await NetworkManager.CheckOpenVpnUdpPort(server.ip) ? Protocols.OpenVpnUdp : Protocols.OpenVpnTcp;
         }
 
         private async Task StartOpenVpnConnection(Server server)
@@ -263,11 +263,11 @@ namespace BelreVan.View
             // The kill switch is turned off before the tunnel is stopped.
             KillSwitch.Disable();
 
-            if (AppData.Protocol == @"IKEv2")
+            if (AppData.Protocol == Protocols.IkeV2)
             {
                 IkeVpnService.Instance.Stop();
             }
-            else if (AppData.Protocol is "OpenVPN TCP" or "OpenVPN UDP")
+            else if (AppData.Protocol is Protocols.OpenVpnTcp or Protocols.OpenVpnUdp)
             {
                 OpenVpnService.Instance.StopOpenVpn();
             }
@@ -482,11 +482,11 @@ namespace BelreVan.View
             {
                 double d = 0;
 
-                if (AppData.Protocol == @"IKEv2")
+                if (AppData.Protocol == Protocols.IkeV2)
                 {
                     d = IkeVpnService.Instance.ConnectedTime;
                 }
-                else if (AppData.Protocol is "OpenVPN UDP" or "OpenVPN TCP")
+                else if (AppData.Protocol is Protocols.OpenVpnUdp or Protocols.OpenVpnTcp)
                 {
                     d = OpenVpnService.Instance.ConnectedTime;
                 }
@@ -514,7 +514,7 @@ namespace BelreVan.View
         {
             // Both listeners stay registered at once, so IKEv2 events are dropped unless IKEv2 is
             // the current protocol.
-            if (AppData.Protocol != @"IKEv2") return;
+            if (AppData.Protocol != Protocols.IkeV2) return;
 
             switch (state)
             {
@@ -620,7 +620,7 @@ namespace BelreVan.View
         void OpenVpnState.IStateListener.UpdateState(string state, string logMessage)
         {
             // OpenVPN events are likewise dropped unless an OpenVPN protocol is current.
-            if (AppData.Protocol is not "OpenVPN UDP" and not "OpenVPN TCP") return;
+            if (AppData.Protocol is not Protocols.OpenVpnUdp and not Protocols.OpenVpnTcp) return;
 
             switch (state)
             {

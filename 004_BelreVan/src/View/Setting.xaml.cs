@@ -11,7 +11,7 @@ namespace BelreVan.View
     /// </summary>
     public partial class Setting : Page
     {
-        private readonly List<string> _protocolList = new List<string> { "Auto", "IKEv2", "OpenVPN UDP", "OpenVPN TCP" };
+        private readonly List<string> _protocolList = new List<string> { Protocols.Auto, Protocols.IkeV2, Protocols.OpenVpnUdp, Protocols.OpenVpnTcp };
 
         public Setting()
         {
@@ -30,7 +30,7 @@ namespace BelreVan.View
             ProtocolCombobox.Items.Clear();
             foreach (var protocol in _protocolList)
             {
-                if (AppData.ShadowingEnabled && protocol.Equals("IKEv2"))
+                if (AppData.ShadowingEnabled && protocol.Equals(Protocols.IkeV2))
                     continue;
                 var comboBoxItem = new ComboBoxItem();
                 comboBoxItem.Content = protocol;
@@ -111,8 +111,8 @@ namespace BelreVan.View
 
         private void ShadowingButton_Click(object sender, RoutedEventArgs e)
         {
-            if (AppData.Protocol == "IKEv2" && IkeVpnState.IsVPNActive()
-                || (AppData.Protocol == "OpenVPN UDP" || AppData.Protocol == "OpenVPN TCP") && OpenVpnState.IsVPNActive())
+            if (AppData.Protocol == Protocols.IkeV2 && IkeVpnState.IsVPNActive()
+                || (AppData.Protocol == Protocols.OpenVpnUdp || AppData.Protocol == Protocols.OpenVpnTcp) && OpenVpnState.IsVPNActive())
             {
                 DialogManager.ShowDisconnectDialog("VPN Connection Setting Change", "Please disconnect the VPN connection first before making changes to the VPN connection setting.");
                 return;
@@ -123,9 +123,9 @@ namespace BelreVan.View
 
             // Protocol must change before the combobox is rebuilt, or no item would match IKEv2
             // and nothing would be selected.
-            if (AppData.ShadowingEnabled && AppData.Protocol.Equals("IKEv2"))
+            if (AppData.ShadowingEnabled && AppData.Protocol.Equals(Protocols.IkeV2))
             {
-                AppData.Protocol = "Auto";
+                AppData.Protocol = Protocols.Auto;
             }
             UpdateProtocolCombobox();
 
@@ -145,13 +145,13 @@ namespace BelreVan.View
         /// </summary>
         private void ProtocolButton_Click(object sender, RoutedEventArgs e)
         {
-            if (AppData.Protocol == "Auto")
+            if (AppData.Protocol == Protocols.Auto)
             {
                 ProtocolCombobox.IsDropDownOpen = true;
                 return;
             }
 
-            if (AppData.Protocol == "IKEv2")
+            if (AppData.Protocol == Protocols.IkeV2)
             {
                 if (IkeVpnState.IsVPNActive())
                 {
@@ -163,7 +163,7 @@ namespace BelreVan.View
                 return;
             }
 
-            if (AppData.Protocol == "OpenVPN UDP" || AppData.Protocol == "OpenVPN TCP")
+            if (AppData.Protocol == Protocols.OpenVpnUdp || AppData.Protocol == Protocols.OpenVpnTcp)
             {
                 if (OpenVpnState.IsVPNActive())
                 {

@@ -40,7 +40,7 @@ namespace BelreVan.ViewModel
         {
             // Both listeners receive events, so events from the protocol that is not selected must
             // not start lookups.
-            if (AppData.Protocol != "IKEv2") return;
+            if (AppData.Protocol != Protocols.IkeV2) return;
             // Handshake steps return early. Only states where the connection settles, ends or asks
             // for input refresh the address.
             switch (state) {
@@ -84,7 +84,7 @@ namespace BelreVan.ViewModel
         void OpenVpnState.IStateListener.UpdateState(string state, string logMessage)
         {
             // Both OpenVPN transports share this listener.
-            if ((AppData.Protocol != "OpenVPN UDP") && (AppData.Protocol != "OpenVPN TCP")) return;
+            if ((AppData.Protocol != Protocols.OpenVpnUdp) && (AppData.Protocol != Protocols.OpenVpnTcp)) return;
             // States not listed here start no lookup.
             switch (state) {
                 case "CONNECTING":
@@ -129,7 +129,7 @@ namespace BelreVan.ViewModel
             {
                 ExternalIp = remoteAddress.remote_address;
             }
-            else if((AppData.Protocol == "IKEv2" && IkeVpnState.GetState() == RasConnectionState.Connected) || (AppData.Protocol == "OpenVPN UDP" || AppData.Protocol == "OpenVPN TCP") && OpenVpnState.GetState().Equals("CONNECTED"))
+            else if((AppData.Protocol == Protocols.IkeV2 && IkeVpnState.GetState() == RasConnectionState.Connected) || (AppData.Protocol == Protocols.OpenVpnUdp || AppData.Protocol == Protocols.OpenVpnTcp) && OpenVpnState.GetState().Equals("CONNECTED"))
             {
                 // Reached only when the service returned no address and the selected protocol's
                 // tunnel reports connected, so the server's address stands in. Otherwise the
