@@ -262,7 +262,7 @@ namespace BelreVan
         /// a "Recently Used" header, those servers, an "All" header and the rest. Returns null when
         /// no servers are loaded.
         /// </summary>
-        public static List<Server> Make_Servers()
+        public static List<Server> MakeServers()
         {
             var servers = Servers;
             if ((servers == null) || !servers.Any()) return null;

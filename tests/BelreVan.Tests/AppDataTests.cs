@@ -18,7 +18,7 @@ namespace BelreVan.Tests
             AppData.AddRecentlyUsedServerId(3);
             AppData.AddRecentlyUsedServerId(99);
 
-            var names = AppData.Make_Servers().Select(s => s.name);
+            var names = AppData.MakeServers().Select(s => s.name);
 
             Assert.Equal(new[] { "Auto", "Recently Used", "s3", "All", "s1", "s4", "s2" }, names);
         }
@@ -28,10 +28,10 @@ namespace BelreVan.Tests
         {
             AppData.Servers = new List<Server> { S(1, enabled: false), S(2) };
             AppData.RecentlyUsedServerIds = new List<int>();
-            Assert.Equal(new[] { "Auto", "s2", "s1" }, AppData.Make_Servers().Select(s => s.name));
+            Assert.Equal(new[] { "Auto", "s2", "s1" }, AppData.MakeServers().Select(s => s.name));
 
             AppData.Servers = new List<Server>();
-            Assert.Null(AppData.Make_Servers());
+            Assert.Null(AppData.MakeServers());
         }
 
         [Fact]

@@ -52,12 +52,12 @@ namespace BelreVan.View
 
         private void Auto_Checked(object sender, RoutedEventArgs e)
         {
-            Set_RadioContent(true);
+            SetRadioContent(true);
         }
 
         private void ManualIP_Checked(object sender, RoutedEventArgs e)
         {
-            Set_RadioContent(false);
+            SetRadioContent(false);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace BelreVan.View
         /// Swaps the radio images so exactly one shows as checked; called from each radio's Checked
         /// handler.
         /// </summary>
-        private void Set_RadioContent(bool isAuto)
+        private void SetRadioContent(bool isAuto)
         {
             if (isAuto)
             {

@@ -27,11 +27,11 @@ namespace BelreVan.View
         /// </summary>
         private void BindServerList()
         {
-            // Make_Servers is called twice, once here and once for the loop.
-            if (AppData.Make_Servers() == null)
+            // MakeServers is called twice, once here and once for the loop.
+            if (AppData.MakeServers() == null)
                 return;
 
-            foreach (var s in AppData.Make_Servers())
+            foreach (var s in AppData.MakeServers())
             {
                 ServerData data = new ServerData();
                 data.id = s.id;
