@@ -174,7 +174,7 @@ namespace BelreVan.Service
 	        {
 				// The state is read before disabling; if it cannot be parsed an empty string is
 				// stored and restore is skipped.
-				AppData.TeredoInitialState = NetworkFeaturesManager.GetTeredoSate();
+				AppData.TeredoInitialState = GetTeredoState();
 				NetworkManager.DisableTeredo();
 			}
 	        catch (Exception exception)
@@ -203,7 +203,7 @@ namespace BelreVan.Service
 	        }
         }
 
-        private static string GetTeredoSate()
+        private static string GetTeredoState()
         {
 	        string status = NetworkManager.GetTeredoStatus();
 	        if (string.IsNullOrEmpty(status))

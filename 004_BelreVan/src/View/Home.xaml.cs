@@ -114,7 +114,7 @@ namespace BelreVan.View
 
                 // The fastest server is stored as the selection, so later connects skip the ping
                 // race.
-                selectedServer = await GetFastestServerV2();
+                selectedServer = await GetFastestServer();
                 if (selectedServer is null)
                 {
                     StateError();
@@ -668,7 +668,7 @@ namespace BelreVan.View
             }
         }
 
-        private async Task<Server> GetFastestServerV2()
+        private async Task<Server> GetFastestServer()
         {
             var stopWatch = Stopwatch.StartNew();
 
