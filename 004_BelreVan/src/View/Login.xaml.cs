@@ -19,7 +19,7 @@ namespace BelreVan.View
     /// </summary>
     public partial class Login : Page
     {
-        private readonly StrlnToVisibilityConverter _converter = new StrlnToVisibilityConverter();
+        private readonly StringToVisibilityConverter _converter = new StringToVisibilityConverter();
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public Login()

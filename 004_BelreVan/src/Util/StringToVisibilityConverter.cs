@@ -7,7 +7,7 @@ using System.Windows.Data;
 namespace BelreVan.Util
 {
     /// <summary>Shows a watermark while its text (a string or a SecureString) is empty.</summary>
-    public class StrlnToVisibilityConverter : IValueConverter
+    public class StringToVisibilityConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
