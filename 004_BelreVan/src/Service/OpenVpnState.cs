@@ -14,32 +14,32 @@ namespace BelreVan.Service
         {
             // NOPROCESS is the state before any OpenVPN output, and IsVPNActive treats it as
             // inactive.
-            lastState = "NOPROCESS";
-            StateListener = new List<IStateListener>();
+            _lastState = "NOPROCESS";
+            _stateListeners = new List<IStateListener>();
         }
 
-        private static readonly List<IStateListener> StateListener;
-        private static string lastState;
+        private static readonly List<IStateListener> _stateListeners;
+        private static string _lastState;
 
         public static void AddStateListener(IStateListener sl)
         {
-            if (!StateListener.Contains(sl))
+            if (!_stateListeners.Contains(sl))
             {
-                StateListener.Add(sl);
-                sl.UpdateState(lastState, "State listener added.");
+                _stateListeners.Add(sl);
+                sl.UpdateState(_lastState, "State listener added.");
             }
         }
 
         public static void RemoveStateListener(IStateListener sl)
         {
-            StateListener.Remove(sl);
+            _stateListeners.Remove(sl);
         }
 
         public static void UpdateState(string state, string msg)
         {
-            lastState = state;
+            _lastState = state;
             // A copy is iterated so a listener can register or unregister during the callback.
-            foreach (var listener in StateListener.ToArray())
+            foreach (var listener in _stateListeners.ToArray())
             {
                 listener.UpdateState(state, msg);
             }
@@ -47,14 +47,14 @@ namespace BelreVan.Service
 
         public static string GetState()
         {
-            return lastState;
+            return _lastState;
         }
         
         public static bool IsVPNActive()
         {
             // Every state not in this list counts as active, including any new or unknown state
             // name. FATAL is stored as "ERROR", so it counts as inactive.
-            return lastState != "DISCONNECTED" && lastState != "EXITING" && lastState != "NOPROCESS" && lastState != "ERROR";
+            return _lastState != "DISCONNECTED" && _lastState != "EXITING" && _lastState != "NOPROCESS" && _lastState != "ERROR";
         }
     }
 }
