@@ -76,10 +76,10 @@ namespace BelreVan.Util
 
         static void SetGlobalCertificatePolicy()
         {
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += TrustAllCertificatePolicy.AcceptAllCerts;
+            ServicePointManager.ServerCertificateValidationCallback += ValidCertificatePolicy.AcceptValidCerts;
         }
 
-        public class TrustAllCertificatePolicy : ICertificatePolicy
+        public class ValidCertificatePolicy : ICertificatePolicy
         {
             public static bool DefaultValidate = false;
 
@@ -89,9 +89,9 @@ namespace BelreVan.Util
                 return problem == 0;
             }
 
-            public static bool AcceptAllCerts(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors SslPolicyErrors)
+            public static bool AcceptValidCerts(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
             {
-                return SslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+                return sslPolicyErrors == SslPolicyErrors.None;
             }
         }
     }
