@@ -215,7 +215,7 @@ namespace BelreVan.View
                     if (content is not null)
                     {
                         // The profile then names the server by its IP instead of its address.
-                        content = content.Replace(server.address!, server.ip);
+                        content = content.Replace(server.address, server.ip);
                         // This caps how many times the OpenVPN client retries, so a dead server
                         // ends in a state event instead of retrying forever.
                         content += "\nconnect-retry-max 3";
@@ -670,15 +670,12 @@ namespace BelreVan.View
 
         private async Task<Server> GetFastestServer()
         {
-            var stopWatch = Stopwatch.StartNew();
-
             var serversPing = new Dictionary<string, long>();
 
             // Disabled servers and the "auto" entry are left out of the race. ToList takes a
             // snapshot of the list before the tasks start.
             var candidates = AppData.Servers.Where(s => s.enabled && !s.name.Equals("auto", StringComparison.InvariantCultureIgnoreCase)).ToList();
             var tasks = (from server in candidates
-                         let server1 = server
                          select Task.Factory.StartNew(delegate
                          {
                              try
@@ -687,7 +684,7 @@ namespace BelreVan.View
                                  // Send blocks its pool thread for up to 5 s. Because every server
                                  // is pinged in its own task, the whole wait is about as long as
                                  // the slowest reply or the timeout.
-                                 var r = p.Send(server1.ip!, PingTimeoutInMilliseconds);
+                                 var r = p.Send(server.ip, PingTimeoutInMilliseconds);
                                  lock (serversPing)
                                  {
                                      // A server that does not answer still gets an entry, at
@@ -695,7 +692,7 @@ namespace BelreVan.View
                                      // nothing answers. If two servers share an IP, the second Add
                                      // throws and the catch drops it, so only one ping per IP is
                                      // kept.
-                                     serversPing.Add(server1.ip!, r is { Status: IPStatus.Success } ? r.RoundtripTime : long.MaxValue);
+                                     serversPing.Add(server.ip, r is { Status: IPStatus.Success } ? r.RoundtripTime : long.MaxValue);
                                  }
                              }
                              catch (Exception)
@@ -705,8 +702,6 @@ namespace BelreVan.View
                          })).ToList();
 
             await Task.WhenAll(tasks);
-
-            stopWatch.Stop();
 
             // If every ping threw, the dictionary is empty and FirstOrDefault yields a default
             // pair whose Key is null. That null is caught by the check below.
@@ -720,7 +715,7 @@ namespace BelreVan.View
             }
 
             // The IP is matched without regard to case, and the first server with that IP wins.
-            return AppData.Servers.FirstOrDefault(server => fastestServer.Equals(server.ip, StringComparison.OrdinalIgnoreCase))!;
+            return AppData.Servers.FirstOrDefault(server => fastestServer.Equals(server.ip, StringComparison.OrdinalIgnoreCase));
         }
 
         private void ConnectingTimerEvent(Object source, ElapsedEventArgs e)
