@@ -111,8 +111,7 @@ namespace BelreVan.Service
                 // The split is limited to two parts, so an argument may contain further colons.
                 // For ">STATE:a,b,c", commandName becomes "STATE" and argument becomes "a,b,c".
                 var split = command.Split(new[] { ":" }, 2, StringSplitOptions.None);
-                var commandName = split[0];
-                commandName = commandName.Substring(1);
+                var commandName = split[0].Substring(1);
                 var argument = split[1];
 
                 switch (commandName)

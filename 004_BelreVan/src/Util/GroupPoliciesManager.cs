@@ -7,8 +7,7 @@ namespace BelreVan.Util
         /// </summary>
         public static GpOperationResultCode SetGroupPolicy(GroupPolicyType gpType, string configFullPath, string configKey, object value)
         {
-            var gpOHandler = new GroupPolicyObjectHandler(null);
-            return gpOHandler.SetGroupPolicy(gpType, configFullPath, configKey, value);
+            return new GroupPolicyObjectHandler(null).SetGroupPolicy(gpType, configFullPath, configKey, value);
         }
 
         /// <summary>
@@ -16,8 +15,7 @@ namespace BelreVan.Util
         /// </summary>
         public static object GetGroupPolicy(GroupPolicyType gpType, string configFullPath, string configKey)
         {
-            var gpOHandler = new GroupPolicyObjectHandler(null);
-            return gpOHandler.GetGroupPolicy(gpType, configFullPath, configKey);
+            return new GroupPolicyObjectHandler(null).GetGroupPolicy(gpType, configFullPath, configKey);
         }
     }
 }

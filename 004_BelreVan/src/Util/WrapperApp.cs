@@ -88,8 +88,7 @@ namespace BelreVan.Util
                     break;
 
                 case MessageType.Error:
-                    var msgError = new Dialog.ErrorDialog(title, message);
-                    msgError.ShowDialog();
+                    new Dialog.ErrorDialog(title, message).ShowDialog();
                     break;
 
                 default:
@@ -99,14 +98,12 @@ namespace BelreVan.Util
 
         public static void ShowUpdateDialog(string title, string message, string link)
         {
-            var msgUpdate = new Dialog.UpdateDialog(title, message, link);
-            msgUpdate.ShowDialog();
+            new Dialog.UpdateDialog(title, message, link).ShowDialog();
         }
 
         public static void ShowDisconnectDialog(string title, string message)
         {
-            var msgDisc = new Dialog.DisconnectDialog(title, message);
-            msgDisc.ShowDialog();
+            new Dialog.DisconnectDialog(title, message).ShowDialog();
         }
 
         public static void SetWindowPosition(Window window, bool isDialog)

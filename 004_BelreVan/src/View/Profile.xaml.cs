@@ -131,7 +131,7 @@ namespace BelreVan.View
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, $"Failed to get data usage statistics.");
+                Logger.Error(ex, "Failed to get data usage statistics.");
             }
         }
 

@@ -134,8 +134,7 @@ namespace BelreVan.ViewModel
                 // Reached only when the service returned no address and the selected protocol's
                 // tunnel reports connected, so the server's address stands in. Otherwise the
                 // display stays at "Loading...".
-                Server selectedServer = AppData.SelectedServer;
-                ExternalIp = selectedServer.ip;
+                ExternalIp = AppData.SelectedServer.ip;
             }
         }
     }
