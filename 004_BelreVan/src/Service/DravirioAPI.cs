@@ -50,7 +50,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/authentication";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/authentication";
                 var requestParameters = GetCredentialsUriParameters(email, password) +
                     GetUriParameters(new
                     {
@@ -64,15 +64,13 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var authentication = JsonConvert.DeserializeObject<Authentication>(res, JsonSerializerSettings);
-                    return authentication;
+                    return JsonConvert.DeserializeObject<Authentication>(res, JsonSerializerSettings);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Logger.Debug(res);
-                    var authentication = JsonConvert.DeserializeObject<Authentication>(res, JsonSerializerSettings);
-                    return authentication;
+                    return JsonConvert.DeserializeObject<Authentication>(res, JsonSerializerSettings);
                 }
             }
             catch (Exception e)
@@ -86,7 +84,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/shadow_proxy";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/shadow_proxy";
                 var requestParameters = GetCredentialsUriParameters(email, password) + GetUriParameters(new
                 {
                     v = Versioning.GetAppVersion(),
@@ -98,8 +96,7 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var ssList = JsonConvert.DeserializeObject<List<ShadowServer>>(res);
-                    return ssList;
+                    return JsonConvert.DeserializeObject<List<ShadowServer>>(res);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -119,7 +116,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/servers";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/servers";
                 var requestParameters = GetCredentialsUriParameters(email, password);
 
                 var response = await HttpCall.Get(url, requestParameters);
@@ -127,8 +124,7 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var serverList = JsonConvert.DeserializeObject<List<Server>>(res);
-                    return serverList;
+                    return JsonConvert.DeserializeObject<List<Server>>(res);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -151,8 +147,7 @@ namespace BelreVan.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return res;
+                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -171,7 +166,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/remote_address";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/remote_address";
                 var requestParameters = GetCredentialsUriParameters(email, password);
 
                 var response = await HttpCall.Get(url, requestParameters);
@@ -179,15 +174,13 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var remoteAddress = JsonConvert.DeserializeObject<RemoteAddress>(res, JsonSerializerSettings);
-                    return remoteAddress;
+                    return JsonConvert.DeserializeObject<RemoteAddress>(res, JsonSerializerSettings);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Logger.Debug(res);
-                    var remoteAddress = JsonConvert.DeserializeObject<RemoteAddress>(res, JsonSerializerSettings);
-                    return remoteAddress;
+                    return JsonConvert.DeserializeObject<RemoteAddress>(res, JsonSerializerSettings);
                 }
 
             }
@@ -203,7 +196,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/check_updates";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/check_updates";
                 var requestParameters = GetCredentialsUriParameters(email, password) +
                     GetUriParameters(new
                     {
@@ -216,15 +209,13 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(res, JsonSerializerSettings);
-                    return updateInfo;
+                    return JsonConvert.DeserializeObject<UpdateInfo>(res, JsonSerializerSettings);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Logger.Debug(res);
-                    var updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(res, JsonSerializerSettings);
-                    return updateInfo;
+                    return JsonConvert.DeserializeObject<UpdateInfo>(res, JsonSerializerSettings);
                 }
             }
             catch (Exception e)
@@ -238,7 +229,7 @@ namespace BelreVan.Service
         {
             try
             {
-                var url = $"https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/data_usage";
+                var url = "https://" + AppData.ApiServerAddress + "/RESTF-1.0.3/rest/api/data_usage";
                 var requestParameters = GetCredentialsUriParameters(email, password);
 
                 var response = await HttpCall.Get(url, requestParameters);
@@ -246,15 +237,13 @@ namespace BelreVan.Service
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var dataUsage = JsonConvert.DeserializeObject<DataUsage>(res, JsonSerializerSettings);
-                    return dataUsage;
+                    return JsonConvert.DeserializeObject<DataUsage>(res, JsonSerializerSettings);
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Logger.Debug(res);
-                    var dataUsage = JsonConvert.DeserializeObject<DataUsage>(res, JsonSerializerSettings);
-                    return dataUsage;
+                    return JsonConvert.DeserializeObject<DataUsage>(res, JsonSerializerSettings);
                 }
             }
             catch (Exception e)
