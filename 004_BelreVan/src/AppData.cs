@@ -218,9 +218,7 @@ namespace BelreVan
                 // Stored as colon-joined ids, newest first, e.g. "12:5:7".
                 if (string.IsNullOrWhiteSpace(recentIdsStr)) return new List<int>();
 
-                var recentIdsArr = recentIdsStr.Split(':');
-
-                foreach (var recentIdStr in recentIdsArr)
+                foreach (var recentIdStr in recentIdsStr.Split(':'))
                 {
                     // Empty parts and non-numeric parts are skipped, so "12::x:5" reads as [12,
                     // 5].
@@ -236,8 +234,7 @@ namespace BelreVan
             }
             set
             {
-                var recentIdsStr = string.Join(":", value);
-                Settings.Default.recently_used_server_ids = recentIdsStr;
+                Settings.Default.recently_used_server_ids = string.Join(":", value);
                 Settings.Default.Save();
             }
         }
@@ -264,34 +261,29 @@ namespace BelreVan
         /// </summary>
         public static List<Server> MakeServers()
         {
-            var servers = Servers;
-            if ((servers == null) || !servers.Any()) return null;
+            if ((Servers == null) || !Servers.Any()) return null;
             
             var resultList = new List<Server>();
 
             // Header and Auto rows are placeholder Server objects holding only a name.
-            var autoItem = new Server { name = "Auto" };
-            resultList.Add(autoItem);
+            resultList.Add(new Server { name = "Auto" });
 
             var recentServers = RecentlyUsedServerIds
                 .Select(recentId => Servers.FirstOrDefault(s => s.id == recentId))
                 .Where(recentServer => recentServer != null).ToList();
 
             if (recentServers.Any()){
-                var recentlyUsedItem = new Server { name = "Recently Used" };
-                var allItem = new Server { name = "All" };
-
-                resultList.Add(recentlyUsedItem);
+                resultList.Add(new Server { name = "Recently Used" });
                 resultList.AddRange(recentServers);
-                resultList.Add(allItem);
+                resultList.Add(new Server { name = "All" });
 
                 // Enabled servers first; OrderByDescending is stable, so list order is kept within
                 // each group.
-                resultList.AddRange(Servers.Except(recentServers).OrderByDescending(s => s.enabled).ToList());
+                resultList.AddRange(Servers.Except(recentServers).OrderByDescending(s => s.enabled));
             }
             else
             {
-                resultList.AddRange(Servers.OrderByDescending(s => s.enabled).ToList());
+                resultList.AddRange(Servers.OrderByDescending(s => s.enabled));
             }
 
             return resultList;
