@@ -67,7 +67,7 @@ namespace BelreVan.Util
 			if (input == null)
 				return null;
 
-			byte[] encryptedBytes;
+			byte[] compressedBytes;
 			using (var ms = new MemoryStream())
 			{
 				// leaveOpen keeps ms usable after the gzip stream is disposed, and that disposal
@@ -77,11 +77,11 @@ namespace BelreVan.Util
 					var b = Encoding.Unicode.GetBytes(input);
 					gzStream.Write(b, 0, b.Length);
 				}
-				encryptedBytes = ms.ToArray();
+				compressedBytes = ms.ToArray();
 			}
 
 			return Convert.ToBase64String(ProtectedData.Protect(
-				encryptedBytes,
+				compressedBytes,
 				Entropy,
 				DataProtectionScope.CurrentUser));
 		}
@@ -105,10 +105,10 @@ namespace BelreVan.Util
 
 				using (var inputStream = new MemoryStream(decryptedBytes))
 				using (var gzStream = new GZipStream(inputStream, CompressionMode.Decompress))
-				using (var ms2 = new MemoryStream())
+				using (var outputStream = new MemoryStream())
 				{
-					gzStream.CopyTo(ms2);
-					return Encoding.Unicode.GetString(ms2.ToArray());
+					gzStream.CopyTo(outputStream);
+					return Encoding.Unicode.GetString(outputStream.ToArray());
 				}
 			}
 			catch
