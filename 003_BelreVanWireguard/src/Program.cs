@@ -30,7 +30,7 @@ namespace BelreVan.Wireguard
             {
                 // Logs and libraries are resolved against the executable's folder, not the working
                 // directory.
-                _currentFolder = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                _currentFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
                 if (args.Length != 1)
                     throw new Exception(string.Format("Invalid number of arguments({0}) : {1}", args.Length, string.Join(",", args)));
@@ -45,7 +45,7 @@ namespace BelreVan.Wireguard
                 WriteLog(string.Format("starting wg service on {0} platform ...", platform));
                 // Blocks until the tunnel service returns; its result is ignored.
                 Run(args[0]);
-                WriteLog(string.Format("stop wg service"));
+                WriteLog("stop wg service");
             }
             catch (Exception ex)
             {
