@@ -89,7 +89,7 @@ namespace BelreVan.Service
             // The device is picked by a case-insensitive match on "(IKEV2)" in its name. When
             // nothing matches, null is passed on to the entry.
             return RasDevice.GetDevices().FirstOrDefault(d => d.DeviceType == RasDeviceType.Vpn
-                && d.Name.ToLower().Contains("(IKEV2)".ToLower()));
+                && d.Name.ToLower().Contains("(ikev2)"));
         }
 
         public void CreateEntry(string address)

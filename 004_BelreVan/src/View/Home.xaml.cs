@@ -38,7 +38,7 @@ namespace BelreVan.View
 
             if (selectedServer is null)
             {
-                ServerNameText.Text = @"Auto";
+                ServerNameText.Text = "Auto";
 
                 ServerFlagImage.Source = null;
             }
@@ -204,7 +204,7 @@ namespace BelreVan.View
                 // serverConfig.protocol holds only the suffix, such as "UDP", so it is matched
                 // against the chosen protocol after the "OpenVPN " prefix. Every matching entry
                 // triggers a download and a start.
-                if (AppData.Protocol == @"OpenVPN " + serverConfig.protocol)
+                if (AppData.Protocol == "OpenVPN " + serverConfig.protocol)
                 {
                     StateConnecting("Downloading config...");
 
@@ -229,7 +229,7 @@ namespace BelreVan.View
 
                         // The profile under the app's openvpn folder is overwritten on every
                         // connect.
-                        File.WriteAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "openvpn", "client.ovpn"), content);
+                        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "openvpn", "client.ovpn"), content);
 
                         OpenVpnService.Instance.StartOpenVpn(AppData.CurrentSession.Email, AppData.CurrentSession.Password);
                     }

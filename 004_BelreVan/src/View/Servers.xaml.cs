@@ -38,7 +38,7 @@ namespace BelreVan.View
                 data.serverName = s.name;
                 data.itembgColor = "#00FFFFFF";
                 data.serverNameColor = "LightGray";
-                if (s.enabled == true)
+                if (s.enabled)
                 {
                     data.borderThickness = 0;
                     data.isEnabled = true;
@@ -140,7 +140,7 @@ namespace BelreVan.View
             // Deselecting lets the same row be clicked again to trigger this handler.
             item.IsSelected = false;
 
-            if (s.isEnabled == true)
+            if (s.isEnabled)
             {
                 // Navigation finishes later, so the Servers page is removed from history once Home
                 // has loaded; then Back from Home skips it.
